@@ -1,5 +1,6 @@
 using System;
 using Zentevo.Text;
+using Zentevo.Tools.Command;
 
 namespace Zentevo.PdaStore
 {
@@ -19,7 +20,7 @@ namespace Zentevo.PdaStore
 		[STAThread]
 		public static int Main (string[] args)
 		{
-			string[] ccArray, cpArray;
+			string[] ccArray = null, cpArray = null;
 
 			// This must be set before any converter is created so that the generator name goes
 			// into the output.
@@ -54,11 +55,11 @@ namespace Zentevo.PdaStore
 						Disclaimer();
 					else if (Parameter.Is(p, "/nologo") || Parameter.Is(p, "/errorlevel")) 
 						continue;
-					else if (Parameter.Is(p, "dump", i, out ccArray, out cpArray)) 
+					else if (Parameter.Is(p, "dump", i, ref ccArray, ref cpArray)) 
 						return (int)Dump(paramList, ccArray, cpArray);
-					else if (Parameter.Is(p, "convert", i, out ccArray, out cpArray)) 
+					else if (Parameter.Is(p, "convert", i, ref ccArray, ref cpArray)) 
 						return (int)Convert(paramList, ccArray, cpArray);
-					else if (Parameter.Is(p, "import", i, out ccArray, out cpArray)) 
+					else if (Parameter.Is(p, "import", i, ref ccArray, ref cpArray)) 
 						return (int)Import(paramList, ccArray, cpArray);
 					else
 					{
@@ -228,19 +229,19 @@ namespace Zentevo.PdaStore
                 // The /o: check runs only when convert is false, so dump alone accepts it; for
                 // convert and import an /o: option falls through to the final else and ends with
                 // InvalidArgument.
-                if (!convert && Parameter.StartsWith(s, "/o:", out outputType))
+                if (!convert && Parameter.StartsWith(s, "/o:", ref outputType))
                 {
                     if (outputType != "t" && outputType != "h")
                         return Return(paramList, ReturnValue.InvalidArgumentValue, outputType);
                 }
-				else if (Parameter.StartsWith(s, "/m:", out mode))
+				else if (Parameter.StartsWith(s, "/m:", ref mode))
 				{
 					if (mode != 1 &&
 						mode != 2 &&
 						mode != 3)
 						return Return(paramList, ReturnValue.InvalidArgumentValue, mode.ToString());
 				}
-				else if (Parameter.StartsWith(s, "/s:", out styleSheet))
+				else if (Parameter.StartsWith(s, "/s:", ref styleSheet))
 				{
                     // This depends on option order: for dump, /o:h must come before /s: on the
                     // command line, because outputType is still null or "t" until /o: has been
@@ -248,8 +249,8 @@ namespace Zentevo.PdaStore
                     if (!convert && outputType != "h") 
                         return Return(paramList, ReturnValue.InvalidArgumentValue, "/s only allowed for output type HTML");
 				}
-				else if (Parameter.StartsWith(s, "/a:", out author) ||
-					Parameter.StartsWith(s, "/d:", out description))
+				else if (Parameter.StartsWith(s, "/a:", ref author) ||
+					Parameter.StartsWith(s, "/d:", ref description))
 				{
                     if (!import) 
                         return Return(paramList, ReturnValue.InvalidArgumentValue, "/a and /d only allowed for import");

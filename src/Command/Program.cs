@@ -143,20 +143,20 @@ namespace Zentevo.PdaStore.Command
 		/// <summary>
 		/// Returns OutpuMode for specified string
 		/// </summary>
-		private static PdaStore.Command.ConverterBase.FileType GetOutputMode(string outputMode)
+		private static PdaStore.ConverterBase.FileType GetOutputMode(string outputMode)
 		//=======================================================================
 		{
 			// A null or empty value gives Unspecified, which is what convert always gets because
 			// it never accepts /o. "p" maps to Html as well. Any other value throws
 			// NotSupportedException, which Main reports as exit code 99.
 			if (outputMode == null || outputMode == string.Empty)
-				return Zentevo.PdaStore.Command.ConverterBase.FileType.Unspecified;
+				return Zentevo.PdaStore.ConverterBase.FileType.Unspecified;
 			else if (outputMode == "t")
-				return Zentevo.PdaStore.Command.ConverterBase.FileType.Text;
+				return Zentevo.PdaStore.ConverterBase.FileType.Text;
 			else if (outputMode == "h")
-				return Zentevo.PdaStore.Command.ConverterBase.FileType.Html;
+				return Zentevo.PdaStore.ConverterBase.FileType.Html;
 			else if (outputMode == "p")
-				return Zentevo.PdaStore.Command.ConverterBase.FileType.Html; // HtmlPocket
+				return Zentevo.PdaStore.ConverterBase.FileType.Html; // HtmlPocket
 			else
 				throw new NotSupportedException();
 		}
@@ -205,9 +205,9 @@ namespace Zentevo.PdaStore.Command
 
 			// The action is filled only after every parameter has validated. Any earlier return
 			// leaves the caller's action unchanged.
-			action.outputMode = Program.GetOutputMode(outputMode);
-			action.mode = (ConverterBase.Mode)modeInt;
-			action.styleSheet = styleSheet;
+			action.OutputMode = Program.GetOutputMode(outputMode);
+			action.Mode = (ConverterBase.Mode)modeInt;
+			action.StyleSheet = styleSheet;
 
 			return ReturnValue.OK;
 		}
@@ -235,7 +235,7 @@ namespace Zentevo.PdaStore.Command
 		{
 			// The scope limits returnValue to the validation step. Only an OK result reaches the
 			// converter.
-			PdaStore.Command.ConverterBase.Action action = new ConverterBase.Action();
+			PdaStore.ConverterBase.Action action = new ConverterBase.Action();
 			
 			{
 				ReturnValue returnValue = Program.GetDumpInfo(paramList, commandValues, commandParams, ref action);
@@ -272,10 +272,10 @@ namespace Zentevo.PdaStore.Command
 		private static ReturnValue Convert(ParameterList paramList, string[] commandValues, string[] commandParams)
 		//=======================================================================
 		{
-			PdaStore.Command.ConverterBase.Action action = new ConverterBase.Action();
+			PdaStore.ConverterBase.Action action = new ConverterBase.Action();
 			// GetActionInfo later overwrites this with Unspecified again, because convert never
 			// sets /o.
-			action.outputMode = ConverterBase.FileType.Unspecified; //don't care
+			action.OutputMode = ConverterBase.FileType.Unspecified; //don't care
 			
 			{
 				ReturnValue returnValue = Program.GetConvertInfo(paramList, commandValues, commandParams, ref action);
@@ -302,7 +302,7 @@ namespace Zentevo.PdaStore.Command
 		//=======================================================================
 		{
 			// This must be set before any Converter is created in Dump or Convert.
-			Zentevo.PdaStore.Command.ConverterBase.s_Generator = "PDAStore Command " + Program.GetVersion();
+			Zentevo.PdaStore.ConverterBase.Generator = "PDAStore Command " + Program.GetVersion();
 			
 			ParameterList paramList = new ParameterList(args);
 			
