@@ -355,10 +355,11 @@ namespace Zentevo.PdaStore
     }
     private static string GetSubDirectoryName(string fullFileName) {
       string text=fullFileName;
-      char[] separator=new char[]{'\\'};
+      char[] separator=new char[]{'\\', System.IO.Path.DirectorySeparatorChar};
       string[] array=text.Split(separator);
-      // Takes the name of the file's parent folder. This needs a backslash-separated path with at
-      // least one folder, for example "C:\\a\\Books\\x.txt" gives "Books".
+      // Takes the name of the file's parent folder. This needs a path with at least one folder,
+      // separated by backslashes or by the system's separator: "C:\\a\\Books\\x.txt" and
+      // "a/Books/x.txt" both give "Books".
       return array[array.Length-2];
     }
     /// <summary>

@@ -67,5 +67,20 @@ namespace Zentevo.PdaStore.Tests
 			Assert.Contains("EntryName=Dune\nEntryContent=Herbert{n}1965{t}x", output.Replace("\r\n", "\n"));
 			Assert.Contains("Category=Art", output);
 		}
+
+		[Fact]
+		public void ImportMakesOneCategoryPerFolder()
+		{
+			Directory.CreateDirectory("lib/Music");
+			File.WriteAllText("lib/readme.txt", "root");
+			File.WriteAllText("lib/Music/song.mp3", "");
+			string output;
+
+			Assert.Equal(0, Run(out output, "/nologo", "import", "lib", "d.pdas", "/a:A", "/d:D"));
+			Assert.Equal(0, Run(out output, "/nologo", "dump", "d.pdas", "/o:t"));
+			Assert.Contains("@Author=A\n@Description=D\n", output.Replace("\r\n", "\n"));
+			Assert.Contains("Category=lib\n\nEntryName=(readme)\nEntryContent=root\n", output.Replace("\r\n", "\n"));
+			Assert.Contains("Category=Music\n\nEntryName=song\nEntryContent=Status: MP3{n}Rating: ?\n", output.Replace("\r\n", "\n"));
+		}
 	}
 }
