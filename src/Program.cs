@@ -173,10 +173,10 @@ namespace Zentevo.PdaStore
 					Console.WriteLine(String.Format("Invalid number of command arguments: {0}", info));
 					break;
 				case ReturnValue.ConverterError:
-					Console.WriteLine(String.Format("FATAL error: {0}", info));
+					Console.WriteLine(String.Format("Converter error: {0}", info));
 					break;
 				case ReturnValue.ExceptionOccured:
-					Console.WriteLine(String.Format("Converter error: {0}", info));
+					Console.WriteLine(String.Format("FATAL error: {0}", info));
 					break;
 				default:
 					Console.WriteLine(String.Format("FATAL: Unknown return value: {0} (info: {1})", returnValue, info));
@@ -291,7 +291,7 @@ namespace Zentevo.PdaStore
 
 			ReturnValue getParameterResult = GetDumpInfo(paramList, commandValues, commandParams, ref action);
 			if (getParameterResult != ReturnValue.Ok) 
-				return Return(paramList, getParameterResult);
+				return getParameterResult;
 
 			// dump gets only a line writer; convert and import also get Console.Write so that they
 			// can print partial lines.
@@ -319,7 +319,7 @@ namespace Zentevo.PdaStore
 
 			ReturnValue getParameterResult = GetConvertInfo(paramList, commandValues, commandParams, ref action);
 			if (getParameterResult != ReturnValue.Ok) 
-				return Return(paramList, getParameterResult);
+				return getParameterResult;
 
 			Converter converter = new Converter(new ConverterBase.OutputMethod(Console.WriteLine), new ConverterBase.OutputMethod(Console.Write));
 			converter.Convert(commandValues[0], commandValues[1], action);
@@ -345,7 +345,7 @@ namespace Zentevo.PdaStore
 
 			ReturnValue getParameterResult = GetImportInfo(paramList, commandValues, commandParams, ref action);
 			if (getParameterResult != ReturnValue.Ok) 
-				return Return(paramList, getParameterResult);
+				return getParameterResult;
 
 			Converter converter = new Converter(new ConverterBase.OutputMethod(Console.WriteLine), new ConverterBase.OutputMethod(Console.Write));
 			converter.Import(commandValues[0], commandValues[1], action);

@@ -113,8 +113,8 @@ namespace Zentevo.PdaStore.Command
 				case ReturnValue.InvalidArgument: Console.WriteLine("Invalid argument: {0}", info); break;
 				case ReturnValue.InvalidArgumentValue: Console.WriteLine("Invalid argument value: {0}", info); break;
 				case ReturnValue.InvalidCommandArgumentCount: Console.WriteLine("Invalid number of command arguments: {0}", info); break;
-				case ReturnValue.ConverterError: Console.WriteLine("FATAL error: {0}", info); break;
-				case ReturnValue.ExceptionOccured: Console.WriteLine("Converter error: {0}", info); break;
+				case ReturnValue.ConverterError: Console.WriteLine("Converter error: {0}", info); break;
+				case ReturnValue.ExceptionOccured: Console.WriteLine("FATAL error: {0}", info); break;
 				default: Console.WriteLine("FATAL: Unknown return value: {0} (info: {1})", returnValue, info); break;
 			}
 
@@ -240,7 +240,7 @@ namespace Zentevo.PdaStore.Command
 			{
 				ReturnValue returnValue = Program.GetDumpInfo(paramList, commandValues, commandParams, ref action);
 				if (returnValue != ReturnValue.OK)
-					return Return(paramList, returnValue);
+					return returnValue;
 			}
 
 			// Dump output goes line by line to standard output.
@@ -280,7 +280,7 @@ namespace Zentevo.PdaStore.Command
 			{
 				ReturnValue returnValue = Program.GetConvertInfo(paramList, commandValues, commandParams, ref action);
 				if (returnValue != ReturnValue.OK)
-					return Return(paramList, returnValue);
+					return returnValue;
 			}
 
 			// Convert gets both a line writer and a plain writer, while dump gets only a line
