@@ -20,12 +20,12 @@ namespace Zentevo.PdaStore
     private FileType _sourceFileType=FileType.Unspecified;
     private FileType _destinationFileType=FileType.Unspecified;
     /// <summary>
-    /// Set once and never reset, so reusing one instance for a second HTML output leaves out the
-    /// closing head and opening body tags.
+    /// Cleared at each HTML Head, so a second HTML output on one instance gets its own closing head
+    /// and opening body tags.
     /// </summary>
     private bool _htmlHeadClosedAndBodyOpened;
     /// <summary>
-    /// Set once and never reset: it carries over into later runs on the same instance.
+    /// Cleared at each text Head, so it does not carry over into later runs on the same instance.
     /// </summary>
     private bool _textPropertiesUsed;
     private string _destinationFileName;
@@ -106,13 +106,21 @@ namespace Zentevo.PdaStore
           }
         }
       }
-      if (_sourceFileType==FileType.Text) {
-        EnumerateTextFile(sourceFile, action, handleItemMethod);
-      } else {
-        if (_sourceFileType==FileType.PdaStore) {
-          EnumeratePdaStoreFile(sourceFile, action, handleItemMethod);
+      try {
+        if (_sourceFileType==FileType.Text) {
+          EnumerateTextFile(sourceFile, action, handleItemMethod);
         } else {
-          throw new ConverterException("Not supported source file format.");
+          if (_sourceFileType==FileType.PdaStore) {
+            EnumeratePdaStoreFile(sourceFile, action, handleItemMethod);
+          } else {
+            throw new ConverterException("Not supported source file format.");
+          }
+        }
+      } finally {
+        // Tail closes the writer; this closes it, with what was written, when enumeration throws.
+        if (_streamWriter!=null) {
+          _streamWriter.Close();
+          _streamWriter=null;
         }
       }
       ConsoleWriteLine("OK");
@@ -151,10 +159,18 @@ namespace Zentevo.PdaStore
           }
         }
       }
-      if (_sourceFileType==FileType.Directory) {
-        EnumerateDirectory(sourceDirectory, action, handleItemMethod);
-      } else {
-        throw new ConverterException("Import only supports source directory.");
+      try {
+        if (_sourceFileType==FileType.Directory) {
+          EnumerateDirectory(sourceDirectory, action, handleItemMethod);
+        } else {
+          throw new ConverterException("Import only supports source directory.");
+        }
+      } finally {
+        // Tail closes the writer; this closes it, with what was written, when enumeration throws.
+        if (_streamWriter!=null) {
+          _streamWriter.Close();
+          _streamWriter=null;
+        }
       }
       ConsoleWriteLine("OK");
     }
@@ -190,6 +206,7 @@ namespace Zentevo.PdaStore
           // default encoding instead.
           _streamWriter=new StreamWriter(_destinationFileName, false, Encoding.Default);
         }
+        _textPropertiesUsed=false;
         WriteLine("# " + o);
         WriteLine();
       } else {
@@ -260,8 +277,8 @@ namespace Zentevo.PdaStore
         } else {
           if (type==ItemType.CategoryFirst || type==ItemType.Category) {
             DataRow dataRow=_store.CategoryTable.NewRow();
-            // The CategoryID of entries comes from the enumerator's id, not from this row's ID, so
-            // the two stay in step only if the table numbers rows to match.
+            // The row keeps the enumerator's id, which is the CategoryID its entries arrive with.
+            dataRow["ID"]=id;
             dataRow["Name"]=o;
             _store.CategoryTable.Rows.Add(dataRow);
           } else {
@@ -299,6 +316,7 @@ namespace Zentevo.PdaStore
         if (!_dump) {
           _streamWriter=new StreamWriter(_destinationFileName);
         }
+        _htmlHeadClosedAndBodyOpened=false;
         WriteLine(GetDocType());
         WriteLine();
         WriteLine("<html>");

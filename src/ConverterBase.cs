@@ -67,8 +67,8 @@ namespace Zentevo.PdaStore
     private HandleItem _handleItemMethodForDirectoryRunner;
     private Action _actionForDirectoryRunner;
     /// <summary>
-    /// Starts as CategoryFirst and becomes Category after the first folder. It is never reset, so a
-    /// second EnumerateDirectory on the same instance reports no CategoryFirst.
+    /// Starts as CategoryFirst and becomes Category after the first folder; each EnumerateDirectory
+    /// starts it again.
     /// </summary>
     private ItemType _importItemType;
     private string _categoryNameForDirectoryRunner;
@@ -318,7 +318,7 @@ namespace Zentevo.PdaStore
             // Entry content is stored as UTF-16 bytes.
             string string2=unicode.GetString(array3, 0, array3.Length);
             string[] o=new string[]{@string, string2};
-            handleItemMethod(ConverterBase.ItemType.Entry, action, num2, o);
+            handleItemMethod(ConverterBase.ItemType.Entry, action, num, o);
           }
         }
       }
@@ -342,6 +342,7 @@ namespace Zentevo.PdaStore
       this._actionForDirectoryRunner=action;
       this._categoryNameForDirectoryRunner=string.Empty;
       this._categoryIdForDirectoryRunner=-1;
+      this._importItemType=ConverterBase.ItemType.CategoryFirst;
       Zentevo.IO.DirectoryRunner directoryRunner=new Zentevo.IO.DirectoryRunner(sourceDirectory, "*.*", new Zentevo.IO.FileNameCallback(this.ImportFileNameCallBack), true, true);
       directoryRunner.RunFiles();
       handleItemMethod(ConverterBase.ItemType.Tail, action, -1, null);

@@ -104,11 +104,13 @@ namespace Zentevo.PdaStore.Tests
 		{
 			string output;
 
+			File.AppendAllText("f.txt", "EntryName=Ulysses\nEntryContent=Joyce\n");
 			Assert.Equal(0, Run(out output, "/nologo", "convert", "f.txt", "f.pdas"));
-			Assert.Equal(0, Run(out output, "/nologo", "convert", "f.pdas", "g.txt"));
+			Assert.Equal(0, Run(out output, "/nologo", "convert", "f.pdas", "h.pdas"));
+			Assert.Equal(0, Run(out output, "/nologo", "convert", "h.pdas", "g.txt"));
 			string text = File.ReadAllText("g.txt");
 			Assert.Contains("@Author=Jane\n@Description=Read{n}list\n", text);
-			Assert.Contains("Category=Art\n\nEntryName=Story\nEntryContent=<Gombrich>\n", text);
+			Assert.Contains("Category=Art\n\nEntryName=Story\nEntryContent=<Gombrich>\n\nEntryName=Ulysses\n", text);
 			Assert.Contains("Category=Fiction\n\nEntryName=Dune\nEntryContent=Herbert{n}1965{t}x\n", text);
 		}
 
