@@ -41,9 +41,9 @@ namespace Zentevo.PdaStore
     /// </summary>
     protected delegate void HandleItem(
       ConverterBase.ItemType type, 
-      ConverterBase.Action a, 
+      ConverterBase.Action action, 
       int id, 
-      object o);
+      object item);
     protected enum ItemType
     {
       Property,
@@ -94,17 +94,17 @@ namespace Zentevo.PdaStore
     /// Unspecified.
     /// </summary>
     protected static FileType GetFileType(string filename) {
-      string text=System.IO.Path.GetExtension(filename);
-      if (text != null) {
-        text=text.ToUpper();
+      string extension=System.IO.Path.GetExtension(filename);
+      if (extension != null) {
+        extension=extension.ToUpper();
       }
-      if (text==".PDAS") {
+      if (extension==".PDAS") {
         return FileType.PdaStore;
       }
-      if (text==".HTM" || text==".HTML") {
+      if (extension==".HTM" || extension==".HTML") {
         return FileType.Html;
       }
-      if (text==".TXT" || text==".DAT") {
+      if (extension==".TXT" || extension==".DAT") {
         return FileType.Text;
       }
       return FileType.Unspecified;
@@ -133,47 +133,46 @@ namespace Zentevo.PdaStore
     /// "\r\n" into "{n}". The two lists pair up by index.
     /// </summary>
     protected static string ApplyTokens(string text, FileType sourceFileType, FileType destinationFileType) {
-      string str = text;
-      System.Collections.ArrayList arrayList = new System.Collections.ArrayList();
-      System.Collections.ArrayList arrayList2 = new System.Collections.ArrayList();
+      System.Collections.ArrayList sourceTokens = new System.Collections.ArrayList();
+      System.Collections.ArrayList destinationTokens = new System.Collections.ArrayList();
       if (sourceFileType == FileType.Text) {
-        arrayList.Add("{n}");
-        arrayList.Add("{t}");
+        sourceTokens.Add("{n}");
+        sourceTokens.Add("{t}");
       } else {
         if (sourceFileType == FileType.PdaStore) {
-          arrayList.Add("\r\n");
-          arrayList.Add("\t");
+          sourceTokens.Add("\r\n");
+          sourceTokens.Add("\t");
         } else {
           if (sourceFileType != FileType.Directory) {
             throw new ConverterException(string.Format("Unsupported source type: {0}", sourceFileType));
           }
-          arrayList.Add("\r\n");
-          arrayList.Add("\t");
+          sourceTokens.Add("\r\n");
+          sourceTokens.Add("\t");
         }
       }
       if (destinationFileType == FileType.Text) {
-        arrayList2.Add("{n}");
-        arrayList2.Add("{t}");
+        destinationTokens.Add("{n}");
+        destinationTokens.Add("{t}");
       } else {
         if (destinationFileType == FileType.PdaStore) {
-          arrayList2.Add("\r\n");
-          arrayList2.Add("\t");
+          destinationTokens.Add("\r\n");
+          destinationTokens.Add("\t");
         } else {
           if (destinationFileType != FileType.Html) {
             throw new ConverterException(string.Format("Unsupported destination type: {0}", destinationFileType));
           }
           // Tabs are passed through unchanged into HTML.
-          arrayList2.Add("<br>");
-          arrayList2.Add("\t");
+          destinationTokens.Add("<br>");
+          destinationTokens.Add("\t");
         }
       }
-      if (arrayList.Count != arrayList2.Count) {
-        throw new ConverterException(string.Format("Internal error. Number of tokes for 'from' to 'to' are not equal: {0}, {1}", arrayList.Count, arrayList2.Count));
+      if (sourceTokens.Count != destinationTokens.Count) {
+        throw new ConverterException(string.Format("Internal error. Number of tokes for 'from' to 'to' are not equal: {0}, {1}", sourceTokens.Count, destinationTokens.Count));
       }
-      for (int i = 0; i < arrayList.Count; i++) {
-        str=str.Replace((string)arrayList[i], (string)arrayList2[i]);
+      for (int i = 0; i < sourceTokens.Count; i++) {
+        text=text.Replace((string)sourceTokens[i], (string)destinationTokens[i]);
       }
-      return str;
+      return text;
     }
     protected static string GetDocType() {
       return "<!DOCTYPE HTML PUBLIC \"-//W3C//DTD HTML 4.01 Transitional//EN\">";
@@ -183,8 +182,8 @@ namespace Zentevo.PdaStore
         return styleSheet;
       }
       System.Reflection.Assembly executingAssembly=System.Reflection.Assembly.GetExecutingAssembly();
-      string text="file:///" + System.IO.Path.GetDirectoryName(executingAssembly.Location);
-      return System.IO.Path.Combine(text + "/CSS", styleSheet).Replace('\\', '/');
+      string directoryUrl="file:///" + System.IO.Path.GetDirectoryName(executingAssembly.Location);
+      return System.IO.Path.Combine(directoryUrl + "/CSS", styleSheet).Replace('\\', '/');
     }
     protected static string GetHtmlHead(string filename, Action action) {
       return string.Format("\t<title>{0}</title>\r\n\t<link rel=\"stylesheet\" type=\"text/css\" href=\"{1}\">\r\n\t<meta name=\"GENERATOR\" content=\"{2}\">\r\n\t<meta http-equiv=\"Content-Type\" content=\"text/html; charset=UTF-8\">", HttpUtility.HtmlEncode(filename), HttpUtility.HtmlEncode(ConverterBase.GetStyleSheetFileName(action.StyleSheet)), HttpUtility.HtmlEncode(ConverterBase._generator));
@@ -192,61 +191,59 @@ namespace Zentevo.PdaStore
     protected static string GetHtmlMetaTag(string propertyName, string propertyValue) {
       string format="\t<meta name=\"{0}\" content=\"{1}\">";
       // "@Author" becomes the meta name "author".
-      string value=propertyName;
-      char[] trimChars=new char[]{'@'};
-      return string.Format(format, HttpUtility.HtmlEncode(value.TrimStart(trimChars).ToLower()), HttpUtility.HtmlEncode(propertyValue));
+      return string.Format(format, HttpUtility.HtmlEncode(propertyName.TrimStart('@').ToLower()), HttpUtility.HtmlEncode(propertyValue));
     }
     protected void EnumerateTextFile(string fileName, Action action, HandleItem handleItemMethod) {
       StreamReader streamReader=new StreamReader(fileName, Encoding.Default);
-      string text;
+      string line;
       try {
-        bool flag=true;
+        bool firstCategory=true;
         // Entries that come before any Category line are reported with id -1.
         int id=-1;
         string name=string.Empty;
         handleItemMethod(ConverterBase.ItemType.Head, action, -1, fileName);
         ConsoleWrite(".");
-        while ((text=streamReader.ReadLine())!=null) {
-          if (ConverterBase.IsDataLine(ref text) != false) {
-            if (ConverterBase.IsCategory(ref text)) {
+        while ((line=streamReader.ReadLine())!=null) {
+          if (ConverterBase.IsDataLine(ref line)) {
+            if (ConverterBase.IsCategory(ref line)) {
               ConsoleWrite(".");
               // Category ids are 0-based in the order they appear in the file.
               id++;
-              if (!flag) {
-                handleItemMethod(ConverterBase.ItemType.Category, action, id, text);
+              if (!firstCategory) {
+                handleItemMethod(ConverterBase.ItemType.Category, action, id, line);
               }
               else {
-                handleItemMethod(ConverterBase.ItemType.CategoryFirst, action, id, text);
-                flag=false;
+                handleItemMethod(ConverterBase.ItemType.CategoryFirst, action, id, line);
+                firstCategory=false;
               }
             }
             else {
-              if (ConverterBase.IsEntryName(ref text)) {
-                name=text;
+              if (ConverterBase.IsEntryName(ref line)) {
+                name=line;
               }
               else {
-                if (ConverterBase.IsEntryContent(ref text)) {
+                if (ConverterBase.IsEntryContent(ref line)) {
                   // Empty content becomes one space so that an entry is never stored with empty
                   // content.
-                  text=(Zentevo.Text.StringUtility.IsNullOrEmpty(text) ? " " : text);
-                  string[] o=new string[]{name, text};
-                  handleItemMethod(ConverterBase.ItemType.Entry, action, id, o);
+                  line=(Zentevo.Text.StringUtility.IsNullOrEmpty(line) ? " " : line);
+                  string[] item=new string[]{name, line};
+                  handleItemMethod(ConverterBase.ItemType.Entry, action, id, item);
                   // A name applies to the next content line only. Content with no preceding
                   // EntryName gets an empty name.
                   name=string.Empty;
                 }
                 else {
-                  if (ConverterBase.IsAuthorFileProperty(ref text)) {
-                    string[] o=new string[]{"@Author", text.Trim()};
-                    handleItemMethod(ConverterBase.ItemType.Property, action, -1, o);
+                  if (ConverterBase.IsAuthorFileProperty(ref line)) {
+                    string[] item=new string[]{"@Author", line.Trim()};
+                    handleItemMethod(ConverterBase.ItemType.Property, action, -1, item);
                   }
                   else {
-                    if (ConverterBase.IsDescriptionFileProperty(ref text)) {
-                      string[] o=new string[]{"@Description", text.Trim()};
-                      handleItemMethod(ConverterBase.ItemType.Property, action, -1, o);
+                    if (ConverterBase.IsDescriptionFileProperty(ref line)) {
+                      string[] item=new string[]{"@Description", line.Trim()};
+                      handleItemMethod(ConverterBase.ItemType.Property, action, -1, item);
                     }
                     else {
-                      throw new System.Data.ConstraintException(string.Format("Unknown entry type: {0}", text));
+                      throw new System.Data.ConstraintException(string.Format("Unknown entry type: {0}", line));
                     }
                   }
                 }
@@ -257,9 +254,7 @@ namespace Zentevo.PdaStore
         handleItemMethod(ConverterBase.ItemType.Tail, action, -1, null);
         ConsoleWriteLine(string.Empty);
       } finally {
-        if (streamReader != null) {
-          ((System.IDisposable)streamReader).Dispose();
-        }
+        streamReader.Dispose();
       }
     }
     protected void ConsoleWriteLine(string text) {
@@ -279,46 +274,42 @@ namespace Zentevo.PdaStore
     protected void EnumeratePdaStoreFile(string fileName, Action action, HandleItem handleItemMethod) {
       Zentevo.PdaStore.Data.Store store=new Zentevo.PdaStore.Data.Store(ConverterBase._generator);
       store.Load(fileName);
-      Encoding unicode=Encoding.Unicode;
       handleItemMethod(ConverterBase.ItemType.Head, action, -1, fileName);
       ConsoleWrite(".");
-      bool flag=true;
+      bool firstCategory=true;
       if (!Zentevo.Text.StringUtility.IsNullOrEmpty(store.InformationTableHelper.Author)) {
-        string[] o=new string[]{"@Author", store.InformationTableHelper.Author};
-        handleItemMethod(ConverterBase.ItemType.Property, action, -1, o);
+        string[] item=new string[]{"@Author", store.InformationTableHelper.Author};
+        handleItemMethod(ConverterBase.ItemType.Property, action, -1, item);
         ConsoleWrite(".");
       }
       if (!Zentevo.Text.StringUtility.IsNullOrEmpty(store.InformationTableHelper.Description)) {
-        string[] o=new string[]{"@Description", store.InformationTableHelper.Description};
-        handleItemMethod(ConverterBase.ItemType.Property, action, -1, o);
+        string[] item=new string[]{"@Description", store.InformationTableHelper.Description};
+        handleItemMethod(ConverterBase.ItemType.Property, action, -1, item);
         ConsoleWrite(".");
       }
-      System.Data.DataRow[] array=store.CategoryTable.Select(string.Empty, "Name ASC");
-      for (int i=0; i<array.Length; i++) {
-        System.Data.DataRow dataRow=array[i];
+      System.Data.DataRow[] categories=store.CategoryTable.Select(string.Empty, "Name ASC");
+      for (int i=0; i<categories.Length; i++) {
+        System.Data.DataRow category=categories[i];
         ConsoleWrite(".");
-        int num=(int)dataRow["ID"];
-        string text=dataRow["Name"].ToString();
-        if (!flag) {
-          handleItemMethod(ConverterBase.ItemType.Category, action, num, text);
+        int categoryId=(int)category["ID"];
+        string categoryName=category["Name"].ToString();
+        if (!firstCategory) {
+          handleItemMethod(ConverterBase.ItemType.Category, action, categoryId, categoryName);
         }
         else {
-          handleItemMethod(ConverterBase.ItemType.CategoryFirst, action, num, text);
-          flag=false;
+          handleItemMethod(ConverterBase.ItemType.CategoryFirst, action, categoryId, categoryName);
+          firstCategory=false;
         }
         // This re-selects every entry for each category and filters by CategoryID, so the work
         // grows as categories × entries.
-        System.Data.DataRow[] array2=store.EntryTable.Select(string.Empty, "Name ASC");
-        for (int j=0; j<array2.Length; j++) {
-          System.Data.DataRow dataRow2=array2[j];
-          if ((int)dataRow2["CategoryID"] == num) {
-            int num2=(int)dataRow2["ID"];
-            string @string=dataRow2["Name"].ToString();
-            byte[] array3=(byte[])dataRow2["Content"];
+        System.Data.DataRow[] entries=store.EntryTable.Select(string.Empty, "Name ASC");
+        for (int j=0; j<entries.Length; j++) {
+          System.Data.DataRow entry=entries[j];
+          if ((int)entry["CategoryID"] == categoryId) {
+            byte[] content=(byte[])entry["Content"];
             // Entry content is stored as UTF-16 bytes.
-            string string2=unicode.GetString(array3, 0, array3.Length);
-            string[] o=new string[]{@string, string2};
-            handleItemMethod(ConverterBase.ItemType.Entry, action, num, o);
+            string[] item=new string[]{entry["Name"].ToString(), Encoding.Unicode.GetString(content, 0, content.Length)};
+            handleItemMethod(ConverterBase.ItemType.Entry, action, categoryId, item);
           }
         }
       }
@@ -355,33 +346,31 @@ namespace Zentevo.PdaStore
       return fileInfo.Name.Substring(0, fileInfo.Name.Length - fileInfo.Extension.Length);
     }
     private static string GetSubDirectoryName(string fullFileName) {
-      string text=fullFileName;
       char[] separator=new char[]{'\\', System.IO.Path.DirectorySeparatorChar};
-      string[] array=text.Split(separator);
+      string[] parts=fullFileName.Split(separator);
       // Takes the name of the file's parent folder. This needs a path with at least one folder,
       // separated by backslashes or by the system's separator: "C:\\a\\Books\\x.txt" and
       // "a/Books/x.txt" both give "Books".
-      return array[array.Length-2];
+      return parts[parts.Length-2];
     }
     /// <summary>
     /// Returns null when the trimmed line does not start with name. Matching is by prefix only, so
     /// "Category" also matches "CategoryX = …". It throws when no '=' follows.
     /// </summary>
     private static string GetValue(string line, string name) {
-      string text=line;
+      string originalLine=line;
       line=line.Trim();
       if (!line.StartsWith(name)) {
         return null;
       }
       line=line.Substring(name.Length);
-      // An empty array trims whitespace.
-      line=line.TrimStart(new char[0]);
+      line=line.TrimStart();
       if (line.Length > 0 && line[0] == '=') {
         line=line.Substring(1);
-        line=line.TrimStart(new char[0]);
+        line=line.TrimStart();
         return line;
       }
-      throw new ConverterException(string.Format("Invalid syntax; {0}", text));
+      throw new ConverterException(string.Format("Invalid syntax; {0}", originalLine));
     }
     private static bool IsDataLine(ref string line) {
       line=line.Trim();
@@ -429,25 +418,22 @@ namespace Zentevo.PdaStore
       }
       // Files that are not .txt become a placeholder entry holding their extension. For example,
       // "song.mp3" gives the content "Status: MP3\r\nRating: ?".
-      string text=fileInfo.Extension.ToUpper();
-      text=text.ToUpper().Replace(".", string.Empty);
-      string text2=fileNameWithoutExtension;
-      string text3=string.Format("Status: {0}\r\nRating: ?", text);
-      if (text=="TXT") {
+      string extension=fileInfo.Extension.ToUpper().Replace(".", string.Empty);
+      string entryName=fileNameWithoutExtension;
+      string entryContent=string.Format("Status: {0}\r\nRating: ?", extension);
+      if (extension=="TXT") {
         StreamReader streamReader=new StreamReader(fileName, Encoding.Default);
         try {
-          text3=streamReader.ReadToEnd();
+          entryContent=streamReader.ReadToEnd();
         } finally {
-          if (streamReader != null) {
-            ((System.IDisposable)streamReader).Dispose();
-          }
+          streamReader.Dispose();
         }
         // For .txt files the content is the file text, and the name is wrapped in parentheses, for
         // example "(notes)".
-        text2="(" + fileNameWithoutExtension + ")";
+        entryName="(" + fileNameWithoutExtension + ")";
       }
-      string[] o=new string[]{text2, text3};
-      this._handleItemMethodForDirectoryRunner(ConverterBase.ItemType.Entry, this._actionForDirectoryRunner, this._categoryIdForDirectoryRunner, o);
+      string[] item=new string[]{entryName, entryContent};
+      this._handleItemMethodForDirectoryRunner(ConverterBase.ItemType.Entry, this._actionForDirectoryRunner, this._categoryIdForDirectoryRunner, item);
     }
   }
 }
