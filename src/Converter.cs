@@ -198,8 +198,8 @@ namespace Zentevo.PdaStore
       }
     }
 
-    private void WriteAsText(ItemType type, Action a, int id, object o) {
-      CheckAction(a);
+    private void WriteAsText(ItemType type, Action action, int id, object item) {
+      CheckAction(action);
       if (type==ItemType.Head) {
         if (!_dump) {
           // Text output uses the system ANSI code page. HTML output below uses the StreamWriter
@@ -207,16 +207,16 @@ namespace Zentevo.PdaStore
           _streamWriter=new StreamWriter(_destinationFileName, false, Encoding.Default);
         }
         _textPropertiesUsed=false;
-        WriteLine("# " + o);
+        WriteLine("# " + item);
         WriteLine();
       } else {
         if (type==ItemType.Property) {
-          string[] array=(string[])o;
-          string text=ApplyTokens(array[1], _sourceFileType, _destinationFileType);
-          if (array[0]=="@Author") {
+          string[] property=(string[])item;
+          string value=ApplyTokens(property[1], _sourceFileType, _destinationFileType);
+          if (property[0]=="@Author") {
             WriteLine("# ----------------------------------------------------------------------------");
           }
-          WriteLine(string.Format("{0}={1}", array[0], text));
+          WriteLine(string.Format("{0}={1}", property[0], value));
           _textPropertiesUsed=true;
         } else {
           if (type==ItemType.CategoryFirst || type==ItemType.Category) {
@@ -224,13 +224,13 @@ namespace Zentevo.PdaStore
               WriteLine();
             }
             WriteLine("# ----------------------------------------------------------------------------");
-            WriteLine("Category=" + o);
+            WriteLine("Category=" + item);
             WriteLine();
           } else {
             if (type==ItemType.Entry) {
-              string[] array2=(string[])o;
-              WriteLine("EntryName=" + array2[0]);
-              WriteLine("EntryContent=" + ApplyTokens(array2[1], _sourceFileType, _destinationFileType));
+              string[] entry=(string[])item;
+              WriteLine("EntryName=" + entry[0]);
+              WriteLine("EntryContent=" + ApplyTokens(entry[1], _sourceFileType, _destinationFileType));
               WriteLine();
             } else {
               if (type==ItemType.Tail) {
@@ -246,8 +246,8 @@ namespace Zentevo.PdaStore
       }
     }
     
-    private void WriteAsPdaStore(ItemType type, Action a, int id, object o) {
-      CheckAction(a);
+    private void WriteAsPdaStore(ItemType type, Action action, int id, object item) {
+      CheckAction(action);
       if (type==ItemType.Head) {
         if (!_dump) {
           _store=new Store(ConverterBase.Generator);
@@ -257,9 +257,9 @@ namespace Zentevo.PdaStore
         }
       } else {
         if (type==ItemType.Property) {
-          string[] array=(string[])o;
-          string text=array[0];
-          string text2=array[1];
+          string[] property=(string[])item;
+          string name=property[0];
+          string value=property[1];
           // A Property can arrive before Head has initialised the information table (in dump mode
           // _store is null and this throws).
           if (_store.InformationTableHelper.Author == null) {
@@ -267,11 +267,11 @@ namespace Zentevo.PdaStore
           }
           // Only the prefix is tested: "@A…" means Author and "@D…" means Description. Author is
           // stored without token conversion.
-          if (text.StartsWith("@A")) { // Author
-            _store.InformationTableHelper.Author = text2;
+          if (name.StartsWith("@A")) { // Author
+            _store.InformationTableHelper.Author = value;
           } else {
-            if (text.StartsWith("@D")) { // Description
-              _store.InformationTableHelper.Description = ApplyTokens(text2, _sourceFileType, _destinationFileType);
+            if (name.StartsWith("@D")) { // Description
+              _store.InformationTableHelper.Description = ApplyTokens(value, _sourceFileType, _destinationFileType);
             }
           }
         } else {
@@ -279,20 +279,19 @@ namespace Zentevo.PdaStore
             DataRow dataRow=_store.CategoryTable.NewRow();
             // The row keeps the enumerator's id, which is the CategoryID its entries arrive with.
             dataRow["ID"]=id;
-            dataRow["Name"]=o;
+            dataRow["Name"]=item;
             _store.CategoryTable.Rows.Add(dataRow);
           } else {
             if (type==ItemType.Entry) {
-              string[] array=(string[])o;
-              string name=array[0];
-              string text=ApplyTokens(array[1], _sourceFileType, _destinationFileType);
-              if (text==string.Empty) {
-                text=" ";
+              string[] entry=(string[])item;
+              string content=ApplyTokens(entry[1], _sourceFileType, _destinationFileType);
+              if (content==string.Empty) {
+                content=" ";
               }
               DataRow dataRow=_store.EntryTable.NewRow();
-              dataRow["Name"]=name;
+              dataRow["Name"]=entry[0];
               dataRow["CategoryID"]=id;
-              dataRow["Content"]=Encoding.Unicode.GetBytes(text);
+              dataRow["Content"]=Encoding.Unicode.GetBytes(content);
               _store.EntryTable.Rows.Add(dataRow);
             } else {
               if (type==ItemType.Tail) {
@@ -310,8 +309,8 @@ namespace Zentevo.PdaStore
       }
     }
     
-    private void WriteAsHtml(ItemType type, Action a, int id, object o) {
-      CheckAction(a);
+    private void WriteAsHtml(ItemType type, Action action, int id, object item) {
+      CheckAction(action);
       if (type==ItemType.Head) {
         if (!_dump) {
           _streamWriter=new StreamWriter(_destinationFileName);
@@ -322,14 +321,14 @@ namespace Zentevo.PdaStore
         WriteLine("<html>");
         WriteLine();
         WriteLine("<head>");
-        WriteLine(GetHtmlHead((string)o, a));
+        WriteLine(GetHtmlHead((string)item, action));
       } else {
         if (type==ItemType.Property) {
-          string[] array=(string[])o;
-          string text=ApplyTokens(array[1], _sourceFileType, _destinationFileType);
-          WriteLine(GetHtmlMetaTag(array[0], text));
+          string[] property=(string[])item;
+          string value=ApplyTokens(property[1], _sourceFileType, _destinationFileType);
+          WriteLine(GetHtmlMetaTag(property[0], value));
         } else {
-          if (type==ItemType.CategoryFirst | type==ItemType.Category) {
+          if (type==ItemType.CategoryFirst || type==ItemType.Category) {
             if (!_htmlHeadClosedAndBodyOpened) {
               WriteLine("</head>");
               WriteLine();
@@ -339,23 +338,21 @@ namespace Zentevo.PdaStore
             }
             // A rule goes between categories but not before the first one, and not when only
             // category names are shown.
-            if (type!=ItemType.CategoryFirst && a.Mode>Mode.CategoryOnly) {
+            if (type!=ItemType.CategoryFirst && action.Mode>Mode.CategoryOnly) {
               WriteLine("<hr>");
             }
-            string text=HttpUtility.HtmlEncode((string)o);
-            WriteLine("<h1>" + text + "</h1>");
+            WriteLine("<h1>" + HttpUtility.HtmlEncode((string)item) + "</h1>");
           } else {
             if (type==ItemType.Entry) {
-              string[] array=(string[])o;
-              if (a.Mode>=Mode.CategoryAndItemName) {
-                string text=HttpUtility.HtmlEncode(array[0]);
-                WriteLine("<h2>" + text + "</h2>");
+              string[] entry=(string[])item;
+              if (action.Mode>=Mode.CategoryAndItemName) {
+                WriteLine("<h2>" + HttpUtility.HtmlEncode(entry[0]) + "</h2>");
               }
-              if (a.Mode>=Mode.All) {
-                string text=HttpUtility.HtmlEncode(array[1]);
+              if (action.Mode>=Mode.All) {
+                string content=HttpUtility.HtmlEncode(entry[1]);
                 // The text is HTML-encoded before tokens are applied, so the inserted <br> tags
                 // survive the encoding.
-                WriteLine("<p>" + ApplyTokens(text, _sourceFileType, _destinationFileType) + "</p>");
+                WriteLine("<p>" + ApplyTokens(content, _sourceFileType, _destinationFileType) + "</p>");
               }
             } else {
               if (type==ItemType.Tail) {
