@@ -20,7 +20,7 @@ namespace Zentevo.PdaStore
 		[STAThread]
 		public static int Main (string[] args)
 		{
-			string[] ccArray = null, cpArray = null;
+			string[] commandValues = null, commandParams = null;
 
 			// This must be set before any converter is created so that the generator name goes
 			// into the output.
@@ -55,12 +55,12 @@ namespace Zentevo.PdaStore
 						Disclaimer();
 					else if (Parameter.Is(p, "/nologo") || Parameter.Is(p, "/errorlevel")) 
 						continue;
-					else if (Parameter.Is(p, "dump", i, ref ccArray, ref cpArray)) 
-						return (int)Dump(paramList, ccArray, cpArray);
-					else if (Parameter.Is(p, "convert", i, ref ccArray, ref cpArray)) 
-						return (int)Convert(paramList, ccArray, cpArray);
-					else if (Parameter.Is(p, "import", i, ref ccArray, ref cpArray)) 
-						return (int)Import(paramList, ccArray, cpArray);
+					else if (Parameter.Is(p, "dump", i, ref commandValues, ref commandParams)) 
+						return (int)Dump(paramList, commandValues, commandParams);
+					else if (Parameter.Is(p, "convert", i, ref commandValues, ref commandParams)) 
+						return (int)Convert(paramList, commandValues, commandParams);
+					else if (Parameter.Is(p, "import", i, ref commandValues, ref commandParams)) 
+						return (int)Import(paramList, commandValues, commandParams);
 					else
 					{
 						// An empty argument string would throw here; Main's catch reports that as

@@ -14,7 +14,7 @@ namespace Zentevo.PdaStore.Command
 		private static string GetVersion()
 		//=======================================================================
 		{
-			// Version shown in the header and written into ConverterBase.s_Generator; Trim
+			// Version shown in the header and written into ConverterBase.Generator; Trim
 			// tolerates padding in the literal.
 			string version = "1.1 SP1";
 			return version.Trim();
